@@ -225,7 +225,7 @@ namespace DockFortress
             PieceManager.OnPiecesRegistered -= OnPiecesRegistered;
             if (m_harmony != null)
             {
-                m_harmony.UnpatchSelf();
+                m_harmony.UnpatchAll(m_harmony.Id);
             }
             if (s_webGui != null)
             {
@@ -1000,7 +1000,7 @@ namespace DockFortress
                 {
                     if (piece == null) continue;
                     piece.EnsureTugboat();
-                    if (piece.Tugboat != null && piece.Tugboat.State == TugboatState.Idle)
+                    if (piece.Tugboat != null && piece.Tugboat.State == DockTugboat.TugState.Idle)
                     {
                         if (Ship.Instances != null)
                         {
@@ -1036,7 +1036,7 @@ namespace DockFortress
                 {
                     if (piece == null) continue;
                     piece.EnsureTugboat();
-                    if (piece.Tugboat != null && piece.Tugboat.State == TugboatState.Idle)
+                    if (piece.Tugboat != null && piece.Tugboat.State == DockTugboat.TugState.Idle)
                     {
                         Ship ship = piece.FindMooredShip();
                         if (ship != null)

@@ -192,7 +192,7 @@ namespace DockFortress
 <title>Dock Fortress Live Tuner</title>
 <style>
 body { background: #12161c; color: #d8e0e8; font-family: Segoe UI, sans-serif; margin: 0; padding: 0; }
-" + MelvoVia.Web.WebNav.Css + @"
+" + MelvoVia.Web.WebNav.Style + @"
 
 .container { max-width: 960px; margin: 20px auto; padding: 0 20px; }
 h1 { font-size: 22px; color: #f0f4f8; margin-bottom: 4px; display: flex; align-items: center; gap: 10px; }

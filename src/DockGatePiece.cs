@@ -853,7 +853,7 @@ namespace DockFortress
                 EnsureTugboat();
             }
 
-            if (m_tugboat == null || m_tugboat.State != DockTugboat.EscortState.Idle)
+            if (m_tugboat == null || m_tugboat.State != DockTugboat.TugState.Idle)
             {
                 return;
             }
@@ -945,7 +945,7 @@ namespace DockFortress
         public string GetHoverText()
         {
             string gateStatus = m_gatesOpen ? "<color=#00FF00>OPEN</color>" : "<color=#FF5555>CLOSED</color>";
-            string tugStatus = (m_tugboat != null && m_tugboat.State != DockTugboat.EscortState.Idle) ? "<color=yellow>ON ESCORT DUTY</color>" : "<color=#00E5FF>READY AT CANAL BERTH</color>";
+            string tugStatus = (m_tugboat != null && m_tugboat.State != DockTugboat.TugState.Idle) ? "<color=yellow>ON ESCORT DUTY</color>" : "<color=#00E5FF>READY AT CANAL BERTH</color>";
             string heliStatus = (m_helicopter != null && m_helicopter.IsBusy) ? $"<color=yellow>{m_helicopter.State}</color>" : "<color=#00E5FF>READY ON CENTRAL PAD</color>";
 
             string drydockStatus = "";
@@ -956,7 +956,7 @@ namespace DockFortress
             }
 
             Ship mooredShip = FindMooredShip();
-            string tugActionPrompt = (mooredShip != null && m_tugboat != null && m_tugboat.State == DockTugboat.EscortState.Idle) ? "\n[<color=yellow><b>Shift+$KEY_Use</b></color>] Escort Moored Ship Out to Sea" : "";
+            string tugActionPrompt = (mooredShip != null && m_tugboat != null && m_tugboat.State == DockTugboat.TugState.Idle) ? "\n[<color=yellow><b>Shift+$KEY_Use</b></color>] Escort Moored Ship Out to Sea" : "";
             string heliActionPrompt = (m_helicopter != null && !m_helicopter.IsBusy) ? (mooredShip != null ? "\n[<color=yellow><b>Alt+$KEY_Use</b></color>] Sky-Crane: Hoist Moored Ship into Open Dry Dock" : "\n[<color=yellow><b>Alt+$KEY_Use</b></color>] Sky-Crane: Launch Dry-Docked Ship into Canal") : "";
 
             return Localization.instance.Localize(
@@ -1003,7 +1003,7 @@ namespace DockFortress
             if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
             {
                 Ship mooredShip = FindMooredShip();
-                if (mooredShip != null && m_tugboat != null && m_tugboat.State == DockTugboat.EscortState.Idle)
+                if (mooredShip != null && m_tugboat != null && m_tugboat.State == DockTugboat.TugState.Idle)
                 {
                     m_tugboat.BeginDepartureEscort(mooredShip);
                     return true;

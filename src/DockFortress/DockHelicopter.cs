@@ -7,6 +7,32 @@ namespace DockFortress
 {
     public class DockHelicopter : MonoBehaviour, Hoverable, Interactable
     {
+        public enum HeliState
+        {
+            IdleOnPad,
+
+            // HOIST: MOORED SHIP -> DRY DOCK
+            TakingOffToShip,
+            FlyingToShip,
+            HoveringAndHarpooningShip,
+            HoistingShip,
+            FlyingShipToDock,
+            LoweringShipToDock,
+            DetachingAtDock,
+
+            // LAUNCH: DRY DOCK -> CANAL BERTH
+            TakingOffToDock,
+            FlyingToDock,
+            HoveringAndHarpooningDock,
+            HoistingFromDock,
+            FlyingShipToBerth,
+            LoweringShipToBerth,
+            DetachingAtBerth,
+
+            ReturningToPad,
+            LandingOnPad
+        }
+
         public static readonly string[] PilotQuotes = new string[]
         {
             "She may not look like much, but she's got it where it counts. Now hook up that longship before the Greydwarfs get here.",
