@@ -25,6 +25,7 @@ namespace DockFortress
             if (s_cachedPrefabs.TryGetValue(glbPath, out var cached) && cached != null)
             {
                 var instance = UnityEngine.Object.Instantiate(cached);
+                instance.name = modelName;
                 instance.SetActive(true);
                 return instance;
             }
@@ -136,6 +137,7 @@ namespace DockFortress
                 UnityEngine.Object.DontDestroyOnLoad(root);
                 s_cachedPrefabs[glbPath] = root;
                 var result = UnityEngine.Object.Instantiate(root);
+                result.name = modelName;
                 result.SetActive(true);
                 return result;
             }
