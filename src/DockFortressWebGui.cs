@@ -384,14 +384,14 @@ async function load() {
         <div class='dock-card'>
           <div class='dock-title'>
             <span>Dock #${d.id} (${d.label})</span>
-            <span class='dock-badge ${d.occupied ? 'occupied' : 'vacant'}'>${d.occupied ? 'Occupied' : 'Vacant'}</span>
+            <span class='dock-badge ${d.docked ? 'occupied' : 'vacant'}'>${d.docked ? 'Occupied' : 'Vacant'}</span>
           </div>
           <div class='dock-info'>
-            ${d.occupied ? `Vessel: <b>${d.ship}</b> (${d.hp}% HP)` : 'Ready to receive moored vessel'}
+            ${d.docked ? `Vessel: <b>${d.shipName}</b> (${d.hp}% HP)` : 'Ready to receive moored vessel'}
           </div>
           <div class='dock-actions'>
             <button type='button' class='amber' onclick='hoistDock(${d.id})'>Hoist Here</button>
-            <button type='button' class='secondary' onclick='launchDock(${d.id})' ${d.occupied ? '' : 'disabled'}>Launch</button>
+            <button type='button' class='secondary' onclick='launchDock(${d.id})' ${d.docked ? '' : 'disabled'}>Launch</button>
           </div>
         </div>
       `).join('');
