@@ -229,7 +229,7 @@ namespace DockFortress
 
         private float m_scanTimer;
         private const float ScanInterval = 1.0f;
-        private const float DetectionRange = 85f;
+        private static float DetectionRange => DockFortressPlugin.DetectionRange.Value;
 
         public bool GatesOpen
         {
@@ -351,7 +351,7 @@ namespace DockFortress
             {
                 float beaconScaleFactor = m_pieceScale / 70f;
                 Vector3 portableBeaconOffset = new Vector3(DockFortressPlugin.BeaconPosX.Value * beaconScaleFactor, DockFortressPlugin.BeaconPosY.Value * beaconScaleFactor, DockFortressPlugin.BeaconPosZ.Value * beaconScaleFactor);
-                m_beacon = FortressBeacon.Attach(gameObject, portableBeaconOffset, 280f);
+                m_beacon = FortressBeacon.Attach(gameObject, portableBeaconOffset, DockFortressPlugin.BeaconHeight.Value);
             }
             catch (System.Exception ex)
             {
@@ -848,6 +848,8 @@ namespace DockFortress
         /// </summary>
         private void CheckInboundShips()
         {
+            if (!DockFortressPlugin.AutoEscort.Value) return;
+
             if (m_tugboat == null)
             {
                 EnsureTugboat();

@@ -40,7 +40,7 @@ namespace DockFortress
         private Vector3 m_towStartShipPos;
         private Quaternion m_towStartShipRot;
 
-        private const float TugSpeed = 9.0f;
+        private static float TugSpeed => DockFortressPlugin.TugSpeed.Value;
         private const float TurnSpeed = 70.0f;
         private const float TugTowDistance = 12.0f;
 
