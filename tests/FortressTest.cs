@@ -134,14 +134,20 @@ public abstract class FortressTest : IDisposable
         return mooring != null && mooring.IsMoored;
     }
 
-    /// <summary>A ship resting in the dock's cradle, as the helicopter leaves it.</summary>
-    protected static Ship DryDockedShip(DryDockArea dock)
+    /// <summary>A ship resting in the dock's cradle, as the helicopter leaves a moored ship there.</summary>
+    protected static Ship DryDockedShip(DockGatePiece gate, int dockIndex)
     {
-        Ship ship = ExampleHost.SpawnShip("Drakkar", dock.GetCradleWorldPosition());
-        ship.gameObject.AddComponent<ShipFortressMooring>().SetDryDocked(true);
+        DryDockArea dock = gate.DryDocks[dockIndex];
+        Ship ship = ExampleHost.SpawnShip("Drakkar" + dockIndex, Vector3.zero);
+        var mooring = ship.gameObject.AddComponent<ShipFortressMooring>();
+        mooring.MooringLock(ship, gate, dock.GetCradleWorldPosition(), dock.GetCradleRotation());
+        mooring.SetDryDocked(true);
         dock.SetDryDockedShip(ship);
         return ship;
     }
+
+    /// <summary>The settings the test changes are put back after it.</summary>
+    protected void RestoreSettingsAfterTest() => m_reloaded = true;
 
     protected static bool HeliBack(DockGatePiece gate) => !gate.Helicopter.IsBusy;
 

@@ -124,6 +124,9 @@ public class JobTests : FortressTest
         Assert.True(RunUntil(() => gate.Tugboat.State != DockTugboat.TugState.DepartingEscortStraight));
         Assert.False(IsMoored(ship));
         Assert.True(Vector3.Distance(ship.transform.position, gate.GetOpenSeaDeparturePosition()) < 1f);
+        Rigidbody body = ship.GetComponent<Rigidbody>();
+        Assert.False(body.isKinematic);
+        Assert.Equal(4f, Vector3.Dot(body.velocity, -gate.transform.forward), 3);
     }
 
     [Fact]
@@ -148,7 +151,7 @@ public class JobTests : FortressTest
     public void UseOnHelicopter_LaunchesTheDryDockedShipBackIntoTheCanal()
     {
         DockGatePiece gate = Place();
-        Ship ship = DryDockedShip(gate.DryDocks[1]);
+        Ship ship = DryDockedShip(gate, 1);
 
         ExampleHost.Use(gate.Helicopter);
         Assert.True(RunUntil(() => HeliBack(gate)));
