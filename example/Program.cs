@@ -52,6 +52,7 @@ public static class ExampleHost
 
         // The gate will stand 62 m + 14 m seaward of the aimed landing pad; the ship waits 70 m beyond it.
         ArrivingShip = SpawnShip("Karve", AimPoint + new Vector3(-4.5f, 0f, -146f));
+        ArrivingShip.GetComponent<WearNTear>().ApplyDamage(350f); // battered by the crossing
         ArrivingShip.m_players.Add(LocalPlayer);
         LocalPlayer.transform.position = ArrivingShip.transform.position;
     }

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
 using DockFortress;
 using Newtonsoft.Json.Linq;
@@ -250,7 +251,7 @@ public class RuleTests : FortressTest
     {
         DockGatePiece gate = Place();
 
-        HttpStatusCode answer = method == "GET" ? Http.GetAsync(path).Result.StatusCode : Post(path, "", origin).StatusCode;
+        HttpStatusCode answer = method == "GET" ? Http.Send(new HttpRequestMessage(HttpMethod.Get, path)).StatusCode : Post(path, "", origin).StatusCode;
         EngineLoop.Step(FrameStep);
 
         Assert.Equal(status, answer);
