@@ -104,8 +104,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath => m_path;
-
         /// <summary>The entry's value is the one saved in the file, if it holds one that reads as a T.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {

@@ -38,13 +38,11 @@ namespace Jotunn.Entities
     public class CustomPiece
     {
         public GameObject PiecePrefab { get; }
-        public Piece Piece { get; }
         public PieceConfig Config { get; }
 
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            Piece = piecePrefab.GetComponent<Piece>();
             Config = pieceConfig;
         }
     }

@@ -27,7 +27,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_destroyed;
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
@@ -73,7 +72,6 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         private bool m_activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -83,7 +81,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -300,7 +297,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("[Exception] " + exception);
     }
 }

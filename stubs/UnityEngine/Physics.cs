@@ -13,7 +13,6 @@ namespace UnityEngine
     public class BoxCollider : Collider
     {
         public Vector3 size { get; set; } = Vector3.one;
-        public Vector3 center { get; set; }
     }
 
     public class CapsuleCollider : Collider { }
@@ -35,7 +34,7 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, int> s_layers = new Dictionary<string, int>
         {
-            { "Default", 0 }, { "Water", 4 }, { "piece", 10 }, { "vehicle", 28 }
+            { "Default", 0 }, { "piece", 10 }
         };
 
         public static int NameToLayer(string layerName) => s_layers.TryGetValue(layerName, out int layer) ? layer : -1;

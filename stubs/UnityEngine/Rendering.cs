@@ -23,7 +23,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public int[] triangles => m_triangles.SelectMany(t => t).ToArray();
-        public Vector3[] normals { get; private set; } = new Vector3[0];
 
         public int subMeshCount
         {
@@ -31,9 +30,8 @@ namespace UnityEngine
             set { while (m_triangles.Count < value) m_triangles.Add(new int[0]); while (m_triangles.Count > value) m_triangles.RemoveAt(m_triangles.Count - 1); }
         }
 
-        public int[] GetTriangles(int submesh) => (int[])m_triangles[submesh].Clone();
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
+        public void SetNormals(List<Vector3> inNormals) { }
         public void SetUVs(int channel, List<Vector2> uvs) { }
         public void SetColors(Color[] inColors) { }
         public void SetTriangles(int[] triangles, int submesh)
@@ -42,7 +40,7 @@ namespace UnityEngine
             subMeshCount = Math.Max(subMeshCount, submesh + 1);
             m_triangles[submesh] = (int[])triangles.Clone();
         }
-        public void RecalculateNormals() => normals = new Vector3[m_vertices.Length];
+        public void RecalculateNormals() { }
         public void RecalculateTangents() { }
 
         public void RecalculateBounds()
@@ -172,8 +170,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class Material : Object
@@ -204,7 +201,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => m_properties.TryGetValue(name, out object v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public enum LightType { Spot, Directional, Point }
@@ -226,8 +222,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; }
         public float endWidth { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
 
         public int positionCount
         {

@@ -9,10 +9,9 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
-    public enum KeyCode { None = 0, E = 101, RightShift = 303, LeftShift = 304, RightAlt = 307, LeftAlt = 308 }
+    public enum KeyCode { None = 0, RightShift = 303, LeftShift = 304, RightAlt = 307, LeftAlt = 308 }
 
     public static class Input
     {
@@ -41,7 +40,6 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             Behaviour[] behaviours = Object.s_live.OfType<MonoBehaviour>().Where(b => b.HasMessage("Update") || b.HasMessage("Start")).ToArray();
             foreach (Behaviour b in behaviours)
             {

@@ -58,7 +58,6 @@ namespace UnityEngine
             return new Vector3(p.x / localScale.x, p.y / localScale.y, p.z / localScale.z);
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
