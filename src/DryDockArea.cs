@@ -13,7 +13,6 @@ namespace DockFortress
         private string m_dockName;
         private Ship m_dryDockedShip;
 
-        public DockGatePiece Gate => m_gate;
         public int DockIndex => m_dockIndex;
         public string DockName => m_dockName;
         public Ship DryDockedShip => m_dryDockedShip;

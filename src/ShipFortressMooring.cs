@@ -8,14 +8,11 @@ namespace DockFortress
     /// </summary>
     public class ShipFortressMooring : MonoBehaviour
     {
-        private Ship m_ship;
-        private DockGatePiece m_gate;
         private bool m_isMoored;
         private bool m_isDryDocked;
 
         public bool IsMoored => m_isMoored;
         public bool IsDryDocked => m_isDryDocked;
-        public DockGatePiece Gate => m_gate;
 
         /// <summary>
         /// Puts the ship at the berth and holds it still: its rigidbody is kinematic with no velocity.
@@ -23,14 +20,12 @@ namespace DockFortress
         /// </summary>
         public void MooringLock(Ship ship, DockGatePiece gate, Vector3 position, Quaternion rotation)
         {
-            m_ship = ship;
-            m_gate = gate;
-            if (m_ship == null) return;
+            if (ship == null) return;
 
-            m_ship.transform.position = position;
-            m_ship.transform.rotation = rotation;
+            ship.transform.position = position;
+            ship.transform.rotation = rotation;
 
-            Rigidbody rb = m_ship.GetComponent<Rigidbody>();
+            Rigidbody rb = ship.GetComponent<Rigidbody>();
             if (rb != null)
             {
                 rb.velocity = Vector3.zero;

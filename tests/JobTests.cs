@@ -67,7 +67,7 @@ public class JobTests : FortressTest
         DockGatePiece gate = Place();
         Assert.NotNull(gate.transform.Find("WaterGatePortcullis"));
         Assert.NotNull(gate.transform.Find("LanternLeft").GetComponent<Light>());
-        Color beacon = gate.GetComponentInChildren<FortressBeacon>().BeaconLight.color;
+        Color beacon = gate.GetComponentInChildren<FortressBeacon>().GetComponent<Light>().color;
         Assert.True(beacon.r > 0.8f && beacon.g < 0.2f && beacon.b < 0.2f);
         Assert.Equal(new[] { "Port Front", "Port Rear", "Starboard Front", "Starboard Rear" }, gate.DryDocks.Select(d => d.DockName));
         Assert.Equal(DockHelicopter.HeliState.IdleOnPad, gate.Helicopter.State);

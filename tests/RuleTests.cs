@@ -91,7 +91,7 @@ public class RuleTests : FortressTest
     {
         ReloadPlugin("3 - Crimson Beacon", "BeaconHeight", "100");
         DockGatePiece gate = Place();
-        Assert.Equal(100f, gate.GetComponentInChildren<FortressBeacon>().Beam.GetPosition(1).y);
+        Assert.Equal(100f, gate.GetComponentInChildren<FortressBeacon>().GetComponent<LineRenderer>().GetPosition(1).y);
     }
 
     // ---- Helicopter and dry docks ----

@@ -162,7 +162,7 @@ namespace UnityEngine
             clone.transform.localScale = transform.localScale;
             foreach (Component c in m_components.Skip(1))
             {
-                Component copy = c is MonoBehaviour ? (Component)Activator.CreateInstance(c.GetType(), true) : c.ShallowCopy();
+                var copy = (Component)Activator.CreateInstance(c.GetType(), true);
                 copy.m_gameObject = clone;
                 clone.m_components.Add(copy);
                 map[c] = copy;
@@ -193,23 +193,14 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
 
-        internal Component ShallowCopy()
-        {
-            var copy = (Component)MemberwiseClone();
-            if (copy is Behaviour b) b.m_awoken = b.m_onEnableCalled = b.m_started = false;
-            s_live.Add(copy);
-            return copy;
-        }
-
         /// <summary>What the engine serialises: every field of its own components, the public fields of a MonoBehaviour.
         /// References into the cloned hierarchy are pointed at the clones.</summary>
         internal void CopyFrom(Component original, Dictionary<object, object> map)
         {
             if (original is Transform) return;
             bool publicOnly = original is MonoBehaviour;
-            for (Type t = original.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+            for (Type t = original.GetType(); t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
             {
-                if (publicOnly && t.Namespace == "UnityEngine") continue;
                 var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly | (publicOnly ? 0 : BindingFlags.NonPublic);
                 foreach (FieldInfo f in t.GetFields(flags))
                 {

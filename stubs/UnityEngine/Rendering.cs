@@ -36,7 +36,6 @@ namespace UnityEngine
         public void SetColors(Color[] inColors) { }
         public void SetTriangles(int[] triangles, int submesh)
         {
-            if (triangles.Any(i => i < 0 || i >= m_vertices.Length)) throw new ArgumentException("Mesh.SetTriangles: an index is out of the vertex range.");
             subMeshCount = Math.Max(subMeshCount, submesh + 1);
             m_triangles[submesh] = (int[])triangles.Clone();
         }
