@@ -297,12 +297,14 @@ public class RuleTests : FortressTest
 
         Transform hull = model.transform.Find("Hull");
         Transform mast = model.transform.Find("Hull/Mast");
-        AssertNear(new Vector3(1f, 2f, 3f), hull.localPosition);
+        // glTF is right-handed, Unity left-handed: the file's X is mirrored.
+        AssertNear(new Vector3(-1f, 2f, 3f), hull.localPosition);
         AssertNear(new Vector3(2f, 2f, 2f), hull.localScale);
-        AssertNear(new Vector3(1f, 4f, 3f), mast.position);
-        AssertNear(new Vector3(1f, 4f, 1f), mast.TransformPoint(new Vector3(1f, 0f, 0f)));
+        AssertNear(new Vector3(-1f, 4f, 3f), mast.position);
+        AssertNear(new Vector3(-1f, 4f, 5f), mast.TransformPoint(new Vector3(1f, 0f, 0f)));
         Mesh mesh = mast.GetComponent<MeshFilter>().sharedMesh;
         Assert.Equal(3, mesh.vertices.Length);
+        AssertNear(new Vector3(-1f, 0f, 0f), mesh.vertices[1]);
         Assert.Equal(new[] { 0, 1, 2, 0, 2, 1 }, mesh.triangles);
     }
 

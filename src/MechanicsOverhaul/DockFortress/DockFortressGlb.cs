@@ -8,7 +8,8 @@ using UnityEngine;
 namespace DockFortress
 {
     // Loads a .glb (binary glTF) file at runtime into a Unity GameObject, keeping the node
-    // hierarchy, node transforms and material references of the file.
+    // hierarchy, node transforms and material references of the file. glTF is right-handed and Unity
+    // left-handed: positions, normals and node transforms are mirrored on X on the way in.
     public static class DockFortressGlb
     {
         private static readonly Dictionary<string, GameObject> s_cachedPrefabs = new Dictionary<string, GameObject>();
@@ -87,9 +88,9 @@ namespace DockFortress
                     var ndef = gltf.nodes[ni];
                     nodes[ni] = new GameObject(ndef.name ?? "node" + ni);
                     if (ndef.translation != null && ndef.translation.Length == 3)
-                        nodes[ni].transform.localPosition = new Vector3(ndef.translation[0], ndef.translation[1], ndef.translation[2]);
+                        nodes[ni].transform.localPosition = new Vector3(-ndef.translation[0], ndef.translation[1], ndef.translation[2]);
                     if (ndef.rotation != null && ndef.rotation.Length == 4)
-                        nodes[ni].transform.localRotation = new Quaternion(ndef.rotation[0], ndef.rotation[1], ndef.rotation[2], ndef.rotation[3]);
+                        nodes[ni].transform.localRotation = new Quaternion(ndef.rotation[0], -ndef.rotation[1], -ndef.rotation[2], ndef.rotation[3]);
                     if (ndef.scale != null && ndef.scale.Length == 3)
                         nodes[ni].transform.localScale = new Vector3(ndef.scale[0], ndef.scale[1], ndef.scale[2]);
                     if (ndef.mesh >= 0 && ndef.mesh < meshes.Length)
@@ -291,9 +292,9 @@ namespace DockFortress
                     int vertexCount = pos.Length / 3;
                     for (int v = 0; v < vertexCount; v++)
                     {
-                        verts.Add(new Vector3(pos[v * 3], pos[v * 3 + 1], pos[v * 3 + 2]));
+                        verts.Add(new Vector3(-pos[v * 3], pos[v * 3 + 1], pos[v * 3 + 2]));
                         if (nrm != null && nrm.Length == pos.Length)
-                            normals.Add(new Vector3(nrm[v * 3], nrm[v * 3 + 1], nrm[v * 3 + 2]));
+                            normals.Add(new Vector3(-nrm[v * 3], nrm[v * 3 + 1], nrm[v * 3 + 2]));
                         // glTF UVs have their origin at the top-left of the texture; Unity samples
                         // from the bottom-left. Flipping V here keeps the authored texture orientation.
                         uvs.Add(uv != null && uv.Length == vertexCount * 2 ? new Vector2(uv[v * 2], 1f - uv[v * 2 + 1]) : Vector2.zero);
