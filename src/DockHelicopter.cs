@@ -217,7 +217,7 @@ namespace DockFortress
         private void MapModelParts()
         {
             // Find main rotor tripo_part_1 by exact name
-            m_partRotor = FindChildRecursive(base.transform, "tripo_part_1");
+            m_partRotor = FindChildRecursive(transform, "tripo_part_1");
             
             if (m_partRotor != null)
             {
@@ -227,12 +227,12 @@ namespace DockFortress
             {
                 Jotunn.Logger.LogWarning("Dock Fortress: Helicopter main rotor part not found by name, searching for top mesh...");
                 // Fallback heuristic: first mesh whose bounds reach above 0.6 on Y
-                MeshFilter[] filters = base.GetComponentsInChildren<MeshFilter>(true);
+                MeshFilter[] filters = GetComponentsInChildren<MeshFilter>(true);
                 foreach (MeshFilter filter in filters)
                 {
                     if (filter.sharedMesh != null)
                     {
-                        if (filter.sharedMesh.bounds.max.y > 0.6f && filter.gameObject != base.gameObject)
+                        if (filter.sharedMesh.bounds.max.y > 0.6f && filter.gameObject != gameObject)
                         {
                             m_partRotor = filter.transform;
                             break;
@@ -275,7 +275,7 @@ namespace DockFortress
                 for (int i = 0; i < 4; i++)
                 {
                     GameObject slingObj = new GameObject(names[i]);
-                    slingObj.transform.SetParent(base.transform, false);
+                    slingObj.transform.SetParent(transform, false);
                     LineRenderer lr = slingObj.AddComponent<LineRenderer>();
                     lr.useWorldSpace = true;
                     lr.startWidth = 0.18f;
@@ -290,7 +290,7 @@ namespace DockFortress
 
         private void SetupSearchlight()
         {
-            Transform existing = base.transform.Find("HeliSearchlight");
+            Transform existing = transform.Find("HeliSearchlight");
             if (existing != null)
             {
                 m_searchLight = existing.GetComponent<Light>();
@@ -298,12 +298,12 @@ namespace DockFortress
             else
             {
                 GameObject spotObj = new GameObject("HeliSearchlight");
-                spotObj.transform.SetParent(base.transform, false);
+                spotObj.transform.SetParent(transform, false);
                 spotObj.transform.localPosition = new Vector3(-0.05f, 0.05f, 0f);
                 
                 m_searchLight = spotObj.AddComponent<Light>();
                 m_searchLight.type = LightType.Spot;
-                float currentScale = base.transform.lossyScale.x > 0.01f ? base.transform.lossyScale.x : DockFortressPlugin.HelicopterScale.Value;
+                float currentScale = transform.lossyScale.x > 0.01f ? transform.lossyScale.x : DockFortressPlugin.HelicopterScale.Value;
                 if (currentScale < 0.01f) currentScale = 14f;
                 m_searchLight.range = 30f / currentScale;
                 m_searchLight.intensity = 1.0f;
@@ -628,7 +628,7 @@ namespace DockFortress
                 m_shipLiftStartRot = m_activeShip.transform.rotation;
 
                 // The ship hull is hoisted to 11m below the helicopter
-                m_shipLiftTargetPos = new Vector3(m_shipLiftStartPos.x, base.transform.position.y - 11.0f, m_shipLiftStartPos.z);
+                m_shipLiftTargetPos = new Vector3(m_shipLiftStartPos.x, transform.position.y - 11.0f, m_shipLiftStartPos.z);
                 m_shipLiftTargetRot = m_shipLiftStartRot; // Keep horizontal level hoist without tilting
 
                 PlaySound("sfx_wheel_turn");
@@ -842,7 +842,7 @@ namespace DockFortress
 
                 m_shipLiftStartPos = m_activeShip.transform.position;
                 m_shipLiftStartRot = m_activeShip.transform.rotation;
-                m_shipLiftTargetPos = new Vector3(m_shipLiftStartPos.x, base.transform.position.y - 11.0f, m_shipLiftStartPos.z);
+                m_shipLiftTargetPos = new Vector3(m_shipLiftStartPos.x, transform.position.y - 11.0f, m_shipLiftStartPos.z);
                 m_shipLiftTargetRot = m_shipLiftStartRot;
 
                 PlaySound("sfx_wheel_turn");
@@ -866,7 +866,7 @@ namespace DockFortress
                 m_flightStartPos = transform.position;
                 m_flightStartRot = transform.rotation;
 
-                Vector3 berthPos = m_gate != null ? m_gate.GetInnerBerthPosition() : (base.transform.position + Vector3.forward * 20f);
+                Vector3 berthPos = m_gate != null ? m_gate.GetInnerBerthPosition() : (transform.position + Vector3.forward * 20f);
                 m_flightTargetPos = new Vector3(berthPos.x, GetTransitAltitude(), berthPos.z);
                 m_flightTargetRot = CalculateFlightRotation(m_flightStartPos, m_flightTargetPos);
 
@@ -912,7 +912,7 @@ namespace DockFortress
                 
                 PilotSayRandom(QuotesLoweringBerth, false);
 
-                Vector3 berthPos = m_gate != null ? m_gate.GetInnerBerthPosition() : base.transform.position;
+                Vector3 berthPos = m_gate != null ? m_gate.GetInnerBerthPosition() : transform.position;
                 m_shipLiftStartPos = m_activeShip.transform.position;
                 m_shipLiftTargetPos = berthPos;
                 m_shipLiftStartRot = m_activeShip.transform.rotation;

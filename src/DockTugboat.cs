@@ -84,10 +84,10 @@ namespace DockFortress
 
         private void SetupLighting()
         {
-            float scale = base.transform.lossyScale.x > 0.01f ? base.transform.lossyScale.x : 9.0f;
+            float scale = transform.lossyScale.x > 0.01f ? transform.lossyScale.x : 9.0f;
 
             GameObject mastLight = new GameObject("TugMastLantern");
-            mastLight.transform.SetParent(base.transform, false);
+            mastLight.transform.SetParent(transform, false);
             mastLight.transform.localPosition = new Vector3(0f, 0.45f, 0f);
             m_lanternLight = mastLight.AddComponent<Light>();
             m_lanternLight.type = LightType.Point;
@@ -97,7 +97,7 @@ namespace DockFortress
             m_lanternLight.shadows = LightShadows.None;
 
             GameObject portLight = new GameObject("PortLight");
-            portLight.transform.SetParent(base.transform, false);
+            portLight.transform.SetParent(transform, false);
             portLight.transform.localPosition = new Vector3(-0.25f, 0.25f, 0.3f);
             Light portL = portLight.AddComponent<Light>();
             portL.type = LightType.Point;
@@ -107,7 +107,7 @@ namespace DockFortress
             portL.shadows = LightShadows.None;
 
             GameObject stbdLight = new GameObject("StbdLight");
-            stbdLight.transform.SetParent(base.transform, false);
+            stbdLight.transform.SetParent(transform, false);
             stbdLight.transform.localPosition = new Vector3(0.25f, 0.25f, 0.3f);
             Light stbdL = stbdLight.AddComponent<Light>();
             stbdL.type = LightType.Point;
@@ -180,7 +180,7 @@ namespace DockFortress
         private void SetupTowLine()
         {
             GameObject lineObj = new GameObject("TowLine");
-            lineObj.transform.SetParent(base.transform, false);
+            lineObj.transform.SetParent(transform, false);
             m_towLine = lineObj.AddComponent<LineRenderer>();
             m_towLine.useWorldSpace = true;
             m_towLine.startWidth = 0.18f;
@@ -203,7 +203,7 @@ namespace DockFortress
 
         private void SetupWakeParticles()
         {
-            Transform oldWake = base.transform.Find("TugWake");
+            Transform oldWake = transform.Find("TugWake");
             if (oldWake != null)
                 UnityEngine.Object.DestroyImmediate(oldWake.gameObject);
 
@@ -211,7 +211,7 @@ namespace DockFortress
             if (particleMat == null) return; // Protect scene from shader compilation spam
 
             GameObject wakeObj = new GameObject("TugWake");
-            wakeObj.transform.SetParent(base.transform, false);
+            wakeObj.transform.SetParent(transform, false);
             wakeObj.transform.localPosition = new Vector3(0f, -0.05f, -0.45f);
 
             m_wakeParticles = wakeObj.AddComponent<ParticleSystem>();
@@ -306,8 +306,8 @@ namespace DockFortress
             switch (m_state)
             {
                 case TugState.Idle:
-                    base.transform.position = Vector3.Lerp(base.transform.position, m_stationPos + new Vector3(0, bobOffset, 0), Time.deltaTime * 3.0f);
-                    base.transform.rotation = Quaternion.Slerp(base.transform.rotation, m_stationRot * Quaternion.Euler(0, 0, rollOffset), Time.deltaTime * 3.0f);
+                    transform.position = Vector3.Lerp(transform.position, m_stationPos + new Vector3(0, bobOffset, 0), Time.deltaTime * 3.0f);
+                    transform.rotation = Quaternion.Slerp(transform.rotation, m_stationRot * Quaternion.Euler(0, 0, rollOffset), Time.deltaTime * 3.0f);
                     break;
 
                 case TugState.DeployingOutStraight:
@@ -353,14 +353,14 @@ namespace DockFortress
 
         private void HandleDeployingOutStraight()
         {
-            Vector3 targetChannelPos = m_gate != null ? m_gate.GetApproachChannelPosition() : (base.transform.position - base.transform.forward * 50f);
+            Vector3 targetChannelPos = m_gate != null ? m_gate.GetApproachChannelPosition() : (transform.position - transform.forward * 50f);
             targetChannelPos.y = m_stationPos.y;
 
-            Vector3 seawardDir = m_gate != null ? -m_gate.transform.forward : -base.transform.forward;
-            base.transform.rotation = Quaternion.LookRotation(seawardDir);
+            Vector3 seawardDir = m_gate != null ? -m_gate.transform.forward : -transform.forward;
+            transform.rotation = Quaternion.LookRotation(seawardDir);
 
-            base.transform.position = Vector3.MoveTowards(base.transform.position, targetChannelPos, TugSpeed * Time.deltaTime);
-            if (Vector3.Distance(base.transform.position, targetChannelPos) < 3.0f)
+            transform.position = Vector3.MoveTowards(transform.position, targetChannelPos, TugSpeed * Time.deltaTime);
+            if (Vector3.Distance(transform.position, targetChannelPos) < 3.0f)
             {
                 m_state = TugState.TurningToFaceShip;
                 m_stateTimer = 0f;
@@ -375,16 +375,16 @@ namespace DockFortress
                 return;
             }
 
-            Vector3 toShip = m_targetShip.transform.position - base.transform.position;
+            Vector3 toShip = m_targetShip.transform.position - transform.position;
             toShip.y = 0f;
 
             if (toShip.sqrMagnitude > 0.01f)
             {
                 Quaternion lookRot = Quaternion.LookRotation(toShip);
-                base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, lookRot, TurnSpeed * Time.deltaTime);
+                transform.rotation = Quaternion.RotateTowards(transform.rotation, lookRot, TurnSpeed * Time.deltaTime);
 
-                float dist = Vector3.Distance(base.transform.position, m_targetShip.transform.position);
-                if (Quaternion.Angle(base.transform.rotation, lookRot) < 15.0f || dist < 35.0f)
+                float dist = Vector3.Distance(transform.position, m_targetShip.transform.position);
+                if (Quaternion.Angle(transform.rotation, lookRot) < 15.0f || dist < 35.0f)
                 {
                     m_state = TugState.HarpooningShip;
                     m_stateTimer = 0f;
@@ -429,7 +429,7 @@ namespace DockFortress
             m_stateTimer += Time.deltaTime;
             float progress = Mathf.Clamp01(m_stateTimer / 3.0f);
 
-            Vector3 towedShipTargetPos = base.transform.position - base.transform.forward * TugTowDistance;
+            Vector3 towedShipTargetPos = transform.position - transform.forward * TugTowDistance;
             towedShipTargetPos.y = m_towStartShipPos.y;
 
             m_targetShip.transform.position = Vector3.Lerp(m_towStartShipPos, towedShipTargetPos, progress);
@@ -443,15 +443,15 @@ namespace DockFortress
 
         private void HandleTurningToFaceGate()
         {
-            Quaternion gateRot = Quaternion.LookRotation(m_gate != null ? m_gate.transform.forward : base.transform.forward);
-            base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, gateRot, TurnSpeed * Time.deltaTime);
+            Quaternion gateRot = Quaternion.LookRotation(m_gate != null ? m_gate.transform.forward : transform.forward);
+            transform.rotation = Quaternion.RotateTowards(transform.rotation, gateRot, TurnSpeed * Time.deltaTime);
 
-            Vector3 towedShipTargetPos = base.transform.position - base.transform.forward * TugTowDistance;
+            Vector3 towedShipTargetPos = transform.position - transform.forward * TugTowDistance;
             towedShipTargetPos.y = m_targetShip.transform.position.y;
             m_targetShip.transform.position = Vector3.MoveTowards(m_targetShip.transform.position, towedShipTargetPos, TugSpeed * Time.deltaTime);
-            m_targetShip.transform.rotation = Quaternion.Slerp(m_targetShip.transform.rotation, base.transform.rotation, 5.0f * Time.deltaTime);
+            m_targetShip.transform.rotation = Quaternion.Slerp(m_targetShip.transform.rotation, transform.rotation, 5.0f * Time.deltaTime);
 
-            if (Quaternion.Angle(base.transform.rotation, gateRot) < 5.0f)
+            if (Quaternion.Angle(transform.rotation, gateRot) < 5.0f)
             {
                 m_state = TugState.TowingInStraight;
                 m_towingProgress = 0f;
@@ -501,8 +501,8 @@ namespace DockFortress
             Vector3 tugForward = m_gate.transform.forward;
             Vector3 tugTargetPos = targetPos + tugForward * TugTowDistance;
             tugTargetPos.y = m_stationPos.y;
-            base.transform.position = tugTargetPos;
-            base.transform.rotation = Quaternion.LookRotation(tugForward);
+            transform.position = tugTargetPos;
+            transform.rotation = Quaternion.LookRotation(tugForward);
 
             if (m_towingProgress >= 1.0f)
             {
@@ -580,8 +580,8 @@ namespace DockFortress
             Vector3 seawardDir = -m_gate.transform.forward;
             Vector3 tugTargetPos = targetPos + seawardDir * TugTowDistance;
             tugTargetPos.y = m_stationPos.y;
-            base.transform.position = tugTargetPos;
-            base.transform.rotation = Quaternion.LookRotation(seawardDir);
+            transform.position = tugTargetPos;
+            transform.rotation = Quaternion.LookRotation(seawardDir);
 
             if (m_towingProgress >= 1.0f)
             {
@@ -606,20 +606,20 @@ namespace DockFortress
 
         private void HandleReturningToStationStraight()
         {
-            Vector3 toStation = m_stationPos - base.transform.position;
+            Vector3 toStation = m_stationPos - transform.position;
             toStation.y = 0f;
 
             if (toStation.magnitude > 2.0f)
             {
                 Quaternion lookRot = Quaternion.LookRotation(toStation);
-                base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, lookRot, TurnSpeed * Time.deltaTime);
-                base.transform.position = Vector3.MoveTowards(base.transform.position, m_stationPos, TugSpeed * Time.deltaTime);
+                transform.rotation = Quaternion.RotateTowards(transform.rotation, lookRot, TurnSpeed * Time.deltaTime);
+                transform.position = Vector3.MoveTowards(transform.position, m_stationPos, TugSpeed * Time.deltaTime);
             }
             else
             {
                 m_state = TugState.Idle;
                 m_targetShip = null;
-                base.transform.rotation = m_stationRot;
+                transform.rotation = m_stationRot;
 
                 if (m_gate != null)
                 {
@@ -638,7 +638,7 @@ namespace DockFortress
         {
             if (!m_towLine.enabled || m_targetShip == null) return;
 
-            Vector3 tugSternEnd = base.transform.position - base.transform.forward * 4.0f + Vector3.up * 0.8f;
+            Vector3 tugSternEnd = transform.position - transform.forward * 4.0f + Vector3.up * 0.8f;
             Vector3 shipBowEnd = m_targetShip.transform.position + m_targetShip.transform.forward * 6.5f + Vector3.up * 1.5f;
 
             int posCount = m_towLine.positionCount;
@@ -694,7 +694,7 @@ namespace DockFortress
                 GameObject sfxPrefab = ZNetScene.instance.GetPrefab(sfxName);
                 if (sfxPrefab != null)
                 {
-                    UnityEngine.Object.Instantiate(sfxPrefab, base.transform.position, Quaternion.identity);
+                    UnityEngine.Object.Instantiate(sfxPrefab, transform.position, Quaternion.identity);
                 }
             }
         }
