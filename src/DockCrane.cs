@@ -782,10 +782,10 @@ namespace DockFortress
                     m_activeDock.SetDryDockedShip(m_activeShip);
                 }
 
-                ShipFortressMooring fort = m_activeShip.GetComponent<ShipFortressMooring>();
-                if (fort != null)
+                ShipFortressMooring mooring = m_activeShip.GetComponent<ShipFortressMooring>();
+                if (mooring != null)
                 {
-                    fort.SetDryDocked(true);
+                    mooring.SetDryDocked(true);
                 }
 
                 if (Player.m_localPlayer != null && m_activeDock != null)
@@ -944,12 +944,12 @@ namespace DockFortress
                 }
 
                 // Reset fortress mooring to standard mode
-                ShipFortressMooring fort = m_activeShip.GetComponent<ShipFortressMooring>();
-                if (fort != null)
+                ShipFortressMooring mooring = m_activeShip.GetComponent<ShipFortressMooring>();
+                if (mooring != null)
                 {
-                    fort.SetDryDocked(false);
+                    mooring.SetDryDocked(false);
                     // Lock it back into canal location
-                    if (m_gate != null) fort.MooringLock(m_activeShip, m_gate, m_liftTargetPos, m_gate.GetBerthRotation());
+                    if (m_gate != null) mooring.MooringLock(m_activeShip, m_gate, m_liftTargetPos, m_gate.GetBerthRotation());
                 }
 
                 if (Player.m_localPlayer != null)
@@ -1100,16 +1100,16 @@ namespace DockFortress
         {
             if (ZNetScene.instance != null)
             {
-                GameObject prefab1 = ZNetScene.instance.GetPrefab("vfx_water_surface");
-                if (prefab1 != null)
+                GameObject vfxPrefab = ZNetScene.instance.GetPrefab("vfx_water_surface");
+                if (vfxPrefab != null)
                 {
-                    Instantiate(prefab1, pos, Quaternion.identity);
+                    Instantiate(vfxPrefab, pos, Quaternion.identity);
                 }
 
-                GameObject prefab2 = ZNetScene.instance.GetPrefab("sfx_water_splash");
-                if (prefab2 != null)
+                GameObject sfxPrefab = ZNetScene.instance.GetPrefab("sfx_water_splash");
+                if (sfxPrefab != null)
                 {
-                    Instantiate(prefab2, pos, Quaternion.identity);
+                    Instantiate(sfxPrefab, pos, Quaternion.identity);
                 }
             }
         }

@@ -445,10 +445,10 @@ namespace DockFortress
 
             string pluginFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string dockPath = FindAssetPath("simple_dock.glb", pluginFolder);
-            string altPath = File.Exists(dockPath) ? dockPath : FindAssetPath("drydock.glb", pluginFolder);
+            string drydockPath = File.Exists(dockPath) ? dockPath : FindAssetPath("drydock.glb", pluginFolder);
 
             Shader shader = DockFortressGlb.FindValidShader();
-            s_drydockModelSource = DockFortressGlb.Load(altPath, shader, "DryDockModel");
+            s_drydockModelSource = DockFortressGlb.Load(drydockPath, shader, "DryDockModel");
             if (s_drydockModelSource != null)
             {
                 UnityEngine.Object.DontDestroyOnLoad(s_drydockModelSource);

@@ -299,8 +299,8 @@ namespace DockFortress
             }
 
             // Ensure the visual gate and dry dock models have their mesh colliders
-            int gcLayer = LayerMask.NameToLayer("piece");
-            if (gcLayer < 0) gcLayer = 0;
+            int pieceLayer = LayerMask.NameToLayer("piece");
+            if (pieceLayer < 0) pieceLayer = 0;
             foreach (Transform child in transform)
             {
                 if (child.name == "DockGateModel" || child.name.StartsWith("DockGate") || child.name.StartsWith("DryDock"))
@@ -309,7 +309,7 @@ namespace DockFortress
                     {
                         if (mf.sharedMesh != null && !mf.gameObject.name.StartsWith("DryDockLamp") && mf.gameObject.name != "DryDockControlPodium")
                         {
-                            mf.gameObject.layer = gcLayer;
+                            mf.gameObject.layer = pieceLayer;
                             MeshCollider mc = mf.gameObject.GetComponent<MeshCollider>();
                             if (mc == null)
                             {
@@ -350,8 +350,8 @@ namespace DockFortress
             try
             {
                 float beaconScaleFactor = m_pieceScale / 70f;
-                Vector3 portableBeaconOffset = new Vector3(DockFortressPlugin.BeaconPosX.Value * beaconScaleFactor, DockFortressPlugin.BeaconPosY.Value * beaconScaleFactor, DockFortressPlugin.BeaconPosZ.Value * beaconScaleFactor);
-                m_beacon = FortressBeacon.Attach(gameObject, portableBeaconOffset, DockFortressPlugin.BeaconHeight.Value);
+                Vector3 beaconOffset = new Vector3(DockFortressPlugin.BeaconPosX.Value * beaconScaleFactor, DockFortressPlugin.BeaconPosY.Value * beaconScaleFactor, DockFortressPlugin.BeaconPosZ.Value * beaconScaleFactor);
+                m_beacon = FortressBeacon.Attach(gameObject, beaconOffset, DockFortressPlugin.BeaconHeight.Value);
             }
             catch (System.Exception ex)
             {
@@ -478,8 +478,7 @@ namespace DockFortress
         public static float GetPadDeckOffset(GameObject padObj, float padScale)
         {
             if (padObj == null) return 0.4f;
-            string nameLower = padObj.name;
-            if (nameLower.Contains("Procedural"))
+            if (padObj.name.Contains("Procedural"))
             {
                 return 0.14f * padScale; // Flat procedural pad
             }
@@ -632,10 +631,10 @@ namespace DockFortress
             }
 
             // Attach to gate cheeks
-            Vector3 worldRight = (Quaternion.Euler(0f, gateAngle, 0f) * Vector3.right) * (width * 0.55f * scaleFactor);
+            Vector3 cheekOffset = (Quaternion.Euler(0f, gateAngle, 0f) * Vector3.right) * (width * 0.55f * scaleFactor);
             Vector3 lanternCenter = new Vector3(cx * scaleFactor, (closedY + 2.0f) * scaleFactor, cz * scaleFactor);
-            m_lanternLeft.transform.localPosition = lanternCenter - worldRight;
-            m_lanternRight.transform.localPosition = lanternCenter + worldRight;
+            m_lanternLeft.transform.localPosition = lanternCenter - cheekOffset;
+            m_lanternRight.transform.localPosition = lanternCenter + cheekOffset;
 
             // Update beacon placement
             if (m_beacon != null)

@@ -183,7 +183,7 @@ namespace DockFortress
         public DryDockArea ActiveDock => m_activeDock;
         public bool IsBusy => m_state != HeliState.IdleOnPad;
 
-        public static DockHelicopter Setup(GameObject heliObj, DockGatePiece gate, Vector3 padLocalPos, Quaternion padLocalRot)
+        public static DockHelicopter Setup(GameObject heliObj, DockGatePiece gate, Vector3 padWorldPos, Quaternion padWorldRot)
         {
             if (heliObj == null) return null;
 
