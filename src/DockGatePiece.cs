@@ -533,7 +533,6 @@ namespace DockFortress
             Transform modelTransform = transform.Find("DockGateModel");
             if (modelTransform != null)
             {
-                float baseScale = newScale;
                 if (m_rawSpan <= 0.01f)
                 {
                     Renderer[] renderers = modelTransform.GetComponentsInChildren<Renderer>(true);
@@ -546,7 +545,7 @@ namespace DockFortress
                     float currentScale = modelTransform.localScale.x > 0.001f ? modelTransform.localScale.x : 1.0f;
                     m_rawSpan = Mathf.Max(bounds.size.x, bounds.size.z) / currentScale;
                 }
-                baseScale = m_rawSpan > 10f ? (newScale / m_rawSpan) : newScale;
+                float baseScale = m_rawSpan > 10f ? (newScale / m_rawSpan) : newScale;
                 modelTransform.localScale = Vector3.one * baseScale;
             }
 

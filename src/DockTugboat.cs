@@ -188,9 +188,8 @@ namespace DockFortress
             m_towLine.positionCount = 10;
             m_towLine.enabled = false;
 
-            Material lineMatPiece = new Material(Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default") ?? DockFortressGlb.FindValidShader());
-            lineMatPiece.name = "DockFortress_TowLineMat";
-            Material lineMat = lineMatPiece;
+            Material lineMat = new Material(Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default") ?? DockFortressGlb.FindValidShader());
+            lineMat.name = "DockFortress_TowLineMat";
             if (lineMat.HasProperty("_Color"))
                 lineMat.SetColor("_Color", new Color(0.95f, 0.78f, 0.35f, 0.95f));
             if (lineMat.HasProperty("_EmissionColor"))
@@ -644,7 +643,7 @@ namespace DockFortress
             int posCount = m_towLine.positionCount;
             for (int i = 0; i < posCount; i++)
             {
-                float t = (float)i / (float)(posCount - 1);
+                float t = (float)i / (posCount - 1);
                 Vector3 pos = Vector3.Lerp(tugSternEnd, shipBowEnd, t);
 
                 float sag = Mathf.Sin(t * Mathf.PI) * 0.5f;
