@@ -96,8 +96,8 @@ namespace DockFortress
         // Canal berth faces Directional Mountain. Dry docks face East AWAY from mountain.
         private const float CanalYaw = 0f;         // Faces -X (Canal Gate & Directional Mountain)
         private const float DockYaw = 180f;        // Faces +X (Dry Docks & Open Sea)
-        private float m_targetSlewYaw = 180f;
-        private float m_currentSlewYaw = 0f;
+        private float m_targetSlewYaw = DockYaw;
+        private float m_currentSlewYaw = CanalYaw;
 
         // Pitch arm tracking
         private float m_aimShipYaw = 0f;
@@ -151,11 +151,11 @@ namespace DockFortress
             SetupCables();
             SetupFloodlight();
 
-            m_currentSlewYaw = 0f;
+            m_currentSlewYaw = CanalYaw;
             m_targetSlewYaw = DockYaw;
             m_aimShipYaw = 0f;
             ApplySlewYaw(m_currentSlewYaw);
-            ApplyPitch(0f);
+            ApplyPitch(RestPitch);
             
             SetStaticRiggingVisible(true);
         }
@@ -982,13 +982,13 @@ namespace DockFortress
             m_currentSlewYaw = Mathf.LerpAngle(m_currentSlewYaw, CanalYaw, t);
             ApplySlewYaw(m_currentSlewYaw);
 
-            ApplyPitch(0f);
+            ApplyPitch(RestPitch);
 
             if (m_progress >= 1f)
             {
                 m_currentSlewYaw = CanalYaw;
                 ApplySlewYaw(CanalYaw);
-                ApplyPitch(0f);
+                ApplyPitch(RestPitch);
                 m_state = CraneState.Idle;
                 SetStaticRiggingVisible(true);
             }

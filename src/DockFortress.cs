@@ -36,7 +36,7 @@ namespace DockFortress
             if (ghost == null) return;
 
             Piece piece = ghost.GetComponent<Piece>();
-            if (piece == null || piece.m_name != "Dock Fortress Water Gate")
+            if (piece == null || piece.m_name != DockFortressPlugin.PieceDisplayName)
             {
                 // Fallback detection by checking if the custom child model is present.
                 if (ghost.transform.Find("DockGateModel") == null) return;
@@ -87,7 +87,7 @@ namespace DockFortress
         [HarmonyPrefix]
         public static void Prefix(Player __instance, Piece piece)
         {
-            if (__instance == null || piece == null || piece.m_name != "Dock Fortress Water Gate") return;
+            if (__instance == null || piece == null || piece.m_name != DockFortressPlugin.PieceDisplayName) return;
 
             GameObject ghost = s_placementGhostRef(__instance);
             if (ghost == null) return;
