@@ -770,7 +770,7 @@ namespace DockFortress
 
 
         // ==========================================
-        // PHASE B: LAUNCH SEQUENCE (DRY DOCK -> WATER)
+        // LAUNCH SEQUENCE (DRY DOCK -> WATER)
         // ==========================================
 
         private void HandleTakingOffToDock()
@@ -980,7 +980,7 @@ namespace DockFortress
         }
 
         // ==========================================
-        // GLOBAL PHASE C: RETURN & LAND ON PAD
+        // RETURN & LAND ON PAD
         // ==========================================
 
         private void HandleReturningToPad()
