@@ -1097,7 +1097,7 @@ namespace DockFortress
                                 if (d != null && d.DryDockedShip != null)
                                 {
                                     piece.Helicopter.StartLaunchFromDryDock(d);
-                                    break;
+                                    return;
                                 }
                             }
                         }

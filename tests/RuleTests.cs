@@ -145,9 +145,12 @@ public class RuleTests : FortressTest
     {
         DockGatePiece gate = Place();
         Ship first = DryDockedShip(gate, 0), third = DryDockedShip(gate, 2);
+        DockGatePiece other = ExampleHost.PlaceFortress(ExampleHost.AimPoint + Vector3.right * 500f);
+        Ship otherShip = DryDockedShip(other, 0);
 
         Post(path);
         Assert.True(RunUntil(() => HeliBack(gate)));
+        Assert.Same(otherShip, other.DryDocks[0].DryDockedShip);
 
         Ship launched = launchedDock == 0 ? first : third;
         Assert.Null(gate.DryDocks[launchedDock].DryDockedShip);
