@@ -478,9 +478,9 @@ namespace DockFortress
         public static float GetPadDeckOffset(GameObject padObj, float padScale)
         {
             if (padObj == null) return 0.4f;
-            if (padObj.name.Contains("Procedural"))
+            if (padObj.name.Contains("Procedural") || padObj.transform.Find("DeckDisk") != null)
             {
-                return 0.14f * padScale; // Flat procedural pad
+                return 0.14f * padScale; // Flat procedural pad (renamed LandingPad, known by its deck disk)
             }
             return 0.41f * padScale; // Taller 3D landing stage platform
         }

@@ -53,12 +53,13 @@ public class JobTests : FortressTest
     }
 
     [Fact]
-    public void Placement_PutsTheLandingPadOnTheAimedPointAtWaterLevel()
+    public void Placement_PutsTheLandingPadOnTheAimedPointAtWaterLevel_WithTheHelicopterOnItsDeck()
     {
         DockGatePiece gate = Place();
         Vector3 pad = gate.transform.Find("LandingPad").position;
         Assert.Equal(new Vector2(0f, 0f), new Vector2(pad.x, pad.z));
         Assert.Equal(30f, gate.transform.position.y);
+        Assert.Equal(0.14f * 18f, gate.Helicopter.transform.position.y - pad.y, 2);
     }
 
     [Fact]
