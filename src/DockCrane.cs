@@ -659,7 +659,7 @@ namespace DockFortress
             ApplyPitch(Mathf.Lerp(RestPitch, LoweredWaterPitch, t));
             SpinDriveCog(60f);
 
-            if (m_progress >= 1f || Mathf.Abs(Mathf.DeltaAngle(m_currentSlewYaw, m_aimShipYaw)) < 0.5f)
+            if (m_progress >= 1f || (Mathf.Abs(Mathf.DeltaAngle(m_currentSlewYaw, m_aimShipYaw)) < 0.5f && Mathf.Abs(m_currentPitchAngle - LoweredWaterPitch) < 0.5f))
             {
                 m_currentSlewYaw = m_aimShipYaw;
                 ApplySlewYaw(m_currentSlewYaw);

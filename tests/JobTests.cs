@@ -197,8 +197,10 @@ public class JobTests : FortressTest
         Assert.Null(WebNav.Find("nowhere"));
     }
 
-    [Fact]
-    public void DockCrane_HoistsIntoItsDryDockAndLaunchesBack()
+    [Theory]
+    [InlineData(16f)]
+    [InlineData(15f * 88f / 70f)] // on the inner berth's line: the arm still lowers over the frames
+    public void DockCrane_HoistsIntoItsDryDockAndLaunchesBack(float craneZ)
     {
         DockGatePiece gate = Place();
         Ship ship = MooredShip(gate);
@@ -206,9 +208,11 @@ public class JobTests : FortressTest
         craneObj.transform.SetParent(gate.transform, false);
         DockCrane crane = DockCrane.Setup(craneObj, gate, 3, 0f);
         crane.SetDryDock(gate.DryDocks[2]);
-        crane.UpdateTransform(19f, 0f, 16f, 55f, 0f);
+        crane.UpdateTransform(19f, 0f, craneZ, 55f, 0f);
 
         Assert.True(crane.Interact(ExampleHost.LocalPlayer, false, false));
+        EngineLoop.Step(FrameStep);
+        Assert.Equal(DockCrane.CraneState.SlewingToShip, crane.State);
         Assert.True(RunUntil(() => !crane.IsBusy));
         Assert.Same(ship, gate.DryDocks[2].DryDockedShip);
 
