@@ -256,7 +256,7 @@ namespace DockFortress
         private void SetupCables()
         {
             Shader shader = Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default") ?? DockFortressGlb.FindValidShader();
-            m_cableMat = new Material(shader);
+            if (m_cableMat == null) m_cableMat = new Material(shader);
             m_cableMat.name = "HeliCableMat";
             if (m_cableMat.HasProperty("_Color"))
             {
