@@ -352,7 +352,9 @@ function nudge(id, delta) {
 
 async function load() {
   const res = await fetch('/state');
-  state = await res.json();
+  const fresh = await res.json();
+  if (applyTimeout) ids.forEach(id => fresh[id] = state[id]); // a change still waiting to be applied stays
+  state = fresh;
   ids.forEach(id => {
     const el = document.getElementById(id);
     if (el && state[id] !== undefined) {
@@ -403,6 +405,7 @@ let applyTimeout;
 function apply() {
   clearTimeout(applyTimeout);
   applyTimeout = setTimeout(() => {
+    applyTimeout = null;
     fetch('/apply', {
       method: 'POST',
       headers: { 'Content-Type': 'application/json' },

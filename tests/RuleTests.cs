@@ -209,6 +209,38 @@ public class RuleTests : FortressTest
     }
 
     [Fact]
+    public void TunerPage_KeepsASliderChangeWhenAReloadAnswersBeforeItIsApplied()
+    {
+        RestoreSettingsAfterTest();
+        string page = Get("/");
+        string script = page.Substring(page.IndexOf("<script>") + 8).Split("</script>")[0];
+        var browser = new Jint.Engine();
+        browser.SetValue("send", new System.Func<string, string, string>((path, body) =>
+            body == null ? Get(path) : Post(path, body).Content.ReadAsStringAsync().Result));
+        // The page's browser: elements, timers that fire when told, and fetch that sends at once but answers when told.
+        browser.Execute(@"
+            const elements = {}, timers = {}; let nextTimer = 1, answers = [];
+            const document = { getElementById: id => elements[id] || (elements[id] = { value: '0', min: '-1000', max: '1000', style: {} }) };
+            function setTimeout(f) { timers[nextTimer] = f; return nextTimer++; }
+            function clearTimeout(t) { delete timers[t]; }
+            function setInterval() {}
+            function fetch(path, options) {
+              const text = send(path, options ? options.body : null);
+              return new Promise(resolve => answers.push(() => resolve({ json: async () => JSON.parse(text) })));
+            }
+            function answer() { answers.splice(0).forEach(f => f()); }
+            function fireTimers() { const due = Object.values(timers); Object.keys(timers).forEach(t => delete timers[t]); due.forEach(f => f()); }");
+        browser.Execute(script).Execute("answer()");
+
+        browser.Execute("load()"); // the periodic reload is asked for
+        browser.Execute("elements.gx.value = '5'; elements.gx.oninput()"); // the user moves a slider
+        browser.Execute("answer()"); // the reload answers before the change is applied
+        browser.Execute("fireTimers()");
+
+        Assert.Equal(5f, DockFortressPlugin.GateCenterX.Value);
+    }
+
+    [Fact]
     public void TunerSave_WritesTheConfigFileThatTheNextLoadReads()
     {
         RestoreSettingsAfterTest();
