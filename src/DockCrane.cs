@@ -338,7 +338,7 @@ namespace DockFortress
         private void SetupCables()
         {
             Shader shader = DockFortressGlb.FindValidShader();
-            m_cableMat = new Material(shader);
+            if (m_cableMat == null) m_cableMat = new Material(shader);
             m_cableMat.name = "CraneCableMat";
             if (m_cableMat.HasProperty("_Color")) m_cableMat.SetColor("_Color", new Color(0.2f, 0.22f, 0.25f, 0.95f));
             if (m_cableMat.HasProperty("_EmissionColor"))
