@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using DockFortress;
+using Jint;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -214,7 +215,7 @@ public class RuleTests : FortressTest
         RestoreSettingsAfterTest();
         string page = Get("/");
         string script = page.Substring(page.IndexOf("<script>") + 8).Split("</script>")[0];
-        var browser = new Jint.Engine();
+        var browser = new Engine();
         browser.SetValue("send", new System.Func<string, string, string>((path, body) =>
             body == null ? Get(path) : Post(path, body).Content.ReadAsStringAsync().Result));
         // The page's browser: elements, timers that fire when told, and fetch that sends at once but answers when told.
@@ -229,7 +230,7 @@ public class RuleTests : FortressTest
               return new Promise(resolve => answers.push(() => resolve({ json: async () => JSON.parse(text) })));
             }
             function answer() { answers.splice(0).forEach(f => f()); }
-            function fireTimers() { const due = Object.values(timers); Object.keys(timers).forEach(t => delete timers[t]); due.forEach(f => f()); }");
+            function fireTimers() { Object.values(timers).forEach(f => f()); }");
         browser.Execute(script).Execute("answer()");
 
         browser.Execute("load()"); // the periodic reload is asked for
